@@ -1,0 +1,3 @@
+using System.Runtime.CompilerServices;
+
+[assembly: AssemblyPatchLevel("2607.6068.11593")]
