@@ -636,9 +636,9 @@ namespace com.sap.nw.nwbc.remoting.implementation
       string[] optionSegments = connectionOptions.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
       foreach (string segment in optionSegments)
       {
-        // Keywords are matched case-insensitively, and the values below are taken from this
-        // lowered copy. Proxy user, proxy password, SSO parameter and host values therefore reach
-        // the properties in lower case.
+        // Keywords are matched case-insensitively through this lowered copy. Proxy user, proxy
+        // password and SSO parameter are taken from the segment as given; host values reach the
+        // properties in lower case.
         var segmentLowered = segment.ToLowerInvariant();
         if (segmentLowered.StartsWith(connectionString))
         {
@@ -667,7 +667,7 @@ namespace com.sap.nw.nwbc.remoting.implementation
         }
         else if (segmentLowered.StartsWith(ssoHandle))
         {
-          var restShortend = segmentLowered.Substring(ssoHandle.Length);
+          var restShortend = segment.Substring(ssoHandle.Length);
           int endIndexOfSsoParameter = restShortend.IndexOf(":");
           if (endIndexOfSsoParameter < 0) endIndexOfSsoParameter = restShortend.Length;
           var handle = restShortend.Substring(0, endIndexOfSsoParameter);
@@ -675,7 +675,7 @@ namespace com.sap.nw.nwbc.remoting.implementation
         }
         else if (segmentLowered.StartsWith(proxyAuth))
         {
-          var restShortend = segmentLowered.Substring(proxyAuth.Length);
+          var restShortend = segment.Substring(proxyAuth.Length);
           int endIndexOfProxyUser = restShortend.IndexOf(":");
           if (endIndexOfProxyUser < 0) endIndexOfProxyUser = restShortend.Length;
           string proxyUser = restShortend.Substring(0, endIndexOfProxyUser);
@@ -918,9 +918,8 @@ namespace com.sap.nw.nwbc.remoting.implementation
       }
 
       if(optionalTestRoleName.IsSet()) {
-        // The check uses the connection URL, not what was actually appended. When a canvas was
-        // rendered, the slash may therefore be missing or doubled.
-        if(!connectionUrl.EndsWith("/")) sb.Append("/");
+        // The check uses what was appended so far, so exactly one slash comes before "~roletest".
+        if(sb[sb.Length - 1] != '/') sb.Append("/");
         sb.Append("~roletest/");
         sb.Append(optionalTestRoleName);
       }
@@ -960,9 +959,8 @@ namespace com.sap.nw.nwbc.remoting.implementation
         string query = url.Substring(breakpos + 1);
         string[] segments = query.Split(new char[]{'&'});
         foreach(string segment in segments){
-          // Splitting on '=' keeps only the text up to a second '=', so values that contain '='
-          // are cut short.
-          string [] kvp = segment.Split(new char[]{'='});
+          // Split at the first '=' only, so values that contain '=' are kept whole.
+          string [] kvp = segment.Split(new char[]{'='}, 2);
           string key = kvp.Length > 0 ? kvp[0] : null;
           string val = kvp.Length > 1 ? kvp[1] : null;
           if(key.IsSet()) {
@@ -972,7 +970,7 @@ namespace com.sap.nw.nwbc.remoting.implementation
       }
      
       foreach(string query in querys) {
-        string[] kvp = query.Split(new char[]{'='});
+        string[] kvp = query.Split(new char[]{'='}, 2);
         string key = kvp.Length > 0 ? kvp[0] : null;
         string val = kvp.Length > 1 ? kvp[1] : null;
         if(key.IsSet()) {
@@ -1024,7 +1022,7 @@ namespace com.sap.nw.nwbc.remoting.implementation
         string[] segments = query.Split(new char[] { '&' });
         foreach (string segment in segments)
         {
-          string[] kvp = segment.Split(new char[] { '=' });
+          string[] kvp = segment.Split(new char[] { '=' }, 2);
           string key = kvp.Length > 0 ? kvp[0] : null;
           string val = kvp.Length > 1 ? kvp[1] : null;
           if (key.IsSet())
