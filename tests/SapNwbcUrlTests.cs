@@ -123,4 +123,23 @@ public class SapNwbcUrlTests
         Assert.Equal("PPass", url.ProxyPassword.AsString());
         Assert.Equal("AbC", url.SsoParameter);
     }
+
+    [Fact]
+    public void ReadsAUserNameThatHoldsAnOptionKeyword()
+    {
+        SapNwbcUrl url = new SapNwbcUrl("sap-nwbc:boss:pw;connection=abap@http://h/");
+
+        Assert.Equal("BOSS", url.User);
+        Assert.Null(url.ReentranceTicket);
+        Assert.Equal("TICKET", new SapNwbcUrl("sap-nwbc:TICKET%3Bconnection=abap@http://h/").ReentranceTicket);
+    }
+
+    [Fact]
+    public void ParsesRenderedCredentialsBack()
+    {
+        SapNwbcUrl url = new SapNwbcUrl(SapNwbcUrl.Render("http://h/", ConnectionType.Abap, "alice", "p@ss/w%41rd"));
+
+        Assert.Equal("ALICE", url.User);
+        Assert.Equal("p@ss/w%41rd", url.Password.AsString());
+    }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security;
 using System.Text;
+using System.Text.RegularExpressions;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
 
@@ -570,11 +571,12 @@ namespace com.sap.nw.nwbc.remoting.implementation
         return "";
       }
 
-      // Finds the earliest position of any known option keyword; -1 when none occurs. A result of
+      // Finds the earliest position of any known option keyword that starts the string or follows a
+      // ';' or "%3B", so a keyword inside a user name is not matched; -1 when none occurs. A result of
       // 0 means the string starts with an option, so there is no leading ticket part to split off.
       var firstIndexOfOption = AllOptions
-        .Select(x => connectionOptions.IndexOf(x))
-        .Where(x => x >= 0)
+        .Select(x => Regex.Match(connectionOptions, "(?<=^|;|%3B)" + x))
+        .Where(x => x.Success).Select(x => x.Index)
         .OrderBy(x => x).DefaultIfEmpty(-1).First();
 
       if (firstIndexOfOption != 0)
@@ -633,12 +635,13 @@ namespace com.sap.nw.nwbc.remoting.implementation
       // Unescaping happens before splitting, so an encoded "%3B" inside a value becomes a real
       // separator at this point.
       connectionOptions = connectionOptions.UnescapeDataString();
+      string user = null;
       string[] optionSegments = connectionOptions.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
       foreach (string segment in optionSegments)
       {
         // Keywords are matched case-insensitively through this lowered copy. Proxy user, proxy
-        // password and SSO parameter are taken from the segment as given; host values reach the
-        // properties in lower case.
+        // password and SSO parameter are taken from the segment as given, already unescaped; host
+        // values reach the properties in lower case.
         var segmentLowered = segment.ToLowerInvariant();
         if (segmentLowered.StartsWith(connectionString))
         {
@@ -671,7 +674,7 @@ namespace com.sap.nw.nwbc.remoting.implementation
           int endIndexOfSsoParameter = restShortend.IndexOf(":");
           if (endIndexOfSsoParameter < 0) endIndexOfSsoParameter = restShortend.Length;
           var handle = restShortend.Substring(0, endIndexOfSsoParameter);
-          SsoParameter = handle.UrlDecode();
+          SsoParameter = handle;
         }
         else if (segmentLowered.StartsWith(proxyAuth))
         {
@@ -738,7 +741,7 @@ namespace com.sap.nw.nwbc.remoting.implementation
             ReentranceTicket = reentranceTicket;
             continue;
           }
-          string user = segment.Substring(0, indexOfColon);
+          user = segment.Substring(0, indexOfColon);
           User = user;
           // Same as the proxy case: with a ':' present, the rest after it, which may be empty,
           // becomes the password.
@@ -748,6 +751,8 @@ namespace com.sap.nw.nwbc.remoting.implementation
           }
         }
       }
+      // Set again once the connection type is known, as the user may come before it.
+      if (user.IsSet()) User = user;
     }
 
     /// <summary>
@@ -795,12 +800,13 @@ namespace com.sap.nw.nwbc.remoting.implementation
       bool hasOptionalUser = optionalUser.IsSet();
       if (hasOptionalUser)
       {
-        sb.Append(optionalUser).Append(":");
+        // User and password are escaped, so '@', '/' and '%' in them keep their place in the link.
+        sb.Append(Uri.EscapeDataString(optionalUser)).Append(":");
         connOptionsStarted = true;
 
         if (optionalPwd.IsSet())
         { // just indicated when exists
-          sb.Append(optionalPwd);
+          sb.Append(Uri.EscapeDataString(optionalPwd));
         }
       }
       // Connection options always end with '@'. When a user is given, "connection=" is joined with
@@ -918,10 +924,10 @@ namespace com.sap.nw.nwbc.remoting.implementation
       }
 
       if(optionalTestRoleName.IsSet()) {
-        // The check uses what was appended so far, so exactly one slash comes before "~roletest".
-        if(sb[sb.Length - 1] != '/') sb.Append("/");
-        sb.Append("~roletest/");
-        sb.Append(optionalTestRoleName);
+        // "~roletest" ends the path, before any query, with exactly one slash before it.
+        int pathEnd = sb.ToString().IndexOf('?');
+        if(pathEnd < 0) pathEnd = sb.Length;
+        sb.Insert(pathEnd, (sb[pathEnd - 1] != '/' ? "/" : "") + "~roletest/" + optionalTestRoleName);
       }
 
       string result = sb.ToString();
