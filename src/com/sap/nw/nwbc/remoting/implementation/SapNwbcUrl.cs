@@ -993,7 +993,7 @@ namespace com.sap.nw.nwbc.remoting.implementation
         foreach(string key in queryList.Keys) {
           sb.Append(key);
 
-          string val = (string)queryList[key];
+          string val = queryList[key];
           if(val.IsSet()) {
             sb.Append("=");
             sb.Append(val);
@@ -1049,7 +1049,7 @@ namespace com.sap.nw.nwbc.remoting.implementation
           {
             sb.Append(key);
 
-            string val = (string)this[key];
+            string val = this[key];
             if (val.IsSet())
             {
               sb.Append("=");
