@@ -533,8 +533,7 @@ namespace com.sap.nw.nwbc.remoting.implementation
             {
                 SapNwbcUrl sapNwbcUrl = INSTANCE._sapNwbcUrl;
                 // A link object always exists, but callers get null when it holds no URL text.
-                bool setValue = sapNwbcUrl.CompleteUrl.IsSet();
-                return setValue ? sapNwbcUrl : null;
+                return sapNwbcUrl.CompleteUrl.IsSet() ? sapNwbcUrl : null;
             }
             set
             {
@@ -566,9 +565,8 @@ namespace com.sap.nw.nwbc.remoting.implementation
         /// </summary>
         public static List<string> GetListOfConsoleArgs()
         {
-            List<string> result = new List<string>() { URL_ARG, CLIENT_ARG, LANGUAGE_ARG, TYPE_ARG, TRACE_ARG,
+            return new List<string>() { URL_ARG, CLIENT_ARG, LANGUAGE_ARG, TYPE_ARG, TRACE_ARG,
                 CONNECTIONID_ARG, CONNECTIONNAME_ARG, SNC_SSO_MODE, SAPSHORTCUT_ARG, BROWSERCONTROL_ARG };
-            return result;
         }
     }
 

@@ -390,8 +390,7 @@ namespace com.sap.nw.nwbc.remoting.implementation
         New_ParseCanvasOptions(canvasOptionString);
 
         // extract path to navigate to within the canvas target
-        string relativeNavigatePath = wrappedUrl.Substring(canvasOptionEnd);
-        RelativeNavigatePath = relativeNavigatePath;
+        RelativeNavigatePath = wrappedUrl.Substring(canvasOptionEnd);
         // parse target-path
         New_ParseRelativeNavigationPath(RelativeNavigatePath);
 
@@ -552,8 +551,7 @@ namespace com.sap.nw.nwbc.remoting.implementation
         }
         else if (segmentLowered.StartsWith("client="))
         {
-          string abapClient = segmentLowered.Substring("client=".Length);
-          AbapClient = abapClient;
+          AbapClient = segmentLowered.Substring("client=".Length);
         }
         else
         {
@@ -673,16 +671,14 @@ namespace com.sap.nw.nwbc.remoting.implementation
           var restShortend = segment.Substring(ssoHandle.Length);
           int endIndexOfSsoParameter = restShortend.IndexOf(":");
           if (endIndexOfSsoParameter < 0) endIndexOfSsoParameter = restShortend.Length;
-          var handle = restShortend.Substring(0, endIndexOfSsoParameter);
-          SsoParameter = handle;
+          SsoParameter = restShortend.Substring(0, endIndexOfSsoParameter);
         }
         else if (segmentLowered.StartsWith(proxyAuth))
         {
           var restShortend = segment.Substring(proxyAuth.Length);
           int endIndexOfProxyUser = restShortend.IndexOf(":");
           if (endIndexOfProxyUser < 0) endIndexOfProxyUser = restShortend.Length;
-          string proxyUser = restShortend.Substring(0, endIndexOfProxyUser);
-          ProxyUser = proxyUser;
+          ProxyUser = restShortend.Substring(0, endIndexOfProxyUser);
           // This condition is true even when no ':' was found, because the end index then equals
           // the length. Substring(length + 1) would then throw, so this only works while the value
           // contains a ':'.
@@ -695,12 +691,10 @@ namespace com.sap.nw.nwbc.remoting.implementation
           var restShortend = segmentLowered.Substring(proxy.Length);
           int endIndexOfProxyServer = restShortend.IndexOf(":");
           if (endIndexOfProxyServer < 0) endIndexOfProxyServer = restShortend.Length;
-          string proxyServer = restShortend.Substring(0, endIndexOfProxyServer);
-          ProxyServer = proxyServer;
+          ProxyServer = restShortend.Substring(0, endIndexOfProxyServer);
           if (endIndexOfProxyServer <= restShortend.Length - 1)
           {
-            string proxyPort = restShortend.Substring(endIndexOfProxyServer + 1);
-            ProxyPort = proxyPort;
+            ProxyPort = restShortend.Substring(endIndexOfProxyServer + 1);
           }
 
         }
@@ -709,12 +703,10 @@ namespace com.sap.nw.nwbc.remoting.implementation
           var restShortend = segmentLowered.Substring(proxy_secure.Length);
           int endIndexOfProxyServer = restShortend.IndexOf(":");
           if (endIndexOfProxyServer < 0) endIndexOfProxyServer = restShortend.Length;
-          string proxyServer = restShortend.Substring(0, endIndexOfProxyServer);
-          ProxySecureServer = proxyServer;
+          ProxySecureServer = restShortend.Substring(0, endIndexOfProxyServer);
           if (endIndexOfProxyServer <= restShortend.Length - 1)
           {
-            string proxyPort = restShortend.Substring(endIndexOfProxyServer + 1);
-            ProxySecurePort = proxyPort;
+            ProxySecurePort = restShortend.Substring(endIndexOfProxyServer + 1);
           }
 
         }
@@ -874,8 +866,7 @@ namespace com.sap.nw.nwbc.remoting.implementation
                   foreach (var segment in segments) {
                     if (segment.ToLowerInvariant().StartsWith("~transaction=")) {
                       isSapguiTransaction = true;
-                      var t = segment.Substring("~transaction=".Length);
-                      sb.Append("/transaction/" + t);
+                      sb.Append("/transaction/" + segment.Substring("~transaction=".Length));
                       break;
                     }
                   }
