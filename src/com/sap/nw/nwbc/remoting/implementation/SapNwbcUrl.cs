@@ -679,9 +679,8 @@ namespace com.sap.nw.nwbc.remoting.implementation
           int endIndexOfProxyUser = restShortend.IndexOf(":");
           if (endIndexOfProxyUser < 0) endIndexOfProxyUser = restShortend.Length;
           ProxyUser = restShortend.Substring(0, endIndexOfProxyUser);
-          // This condition is true even when no ':' was found, because the end index then equals
-          // the length. Substring(length + 1) would then throw, so this only works while the value
-          // contains a ':'.
+          // Without a ':' the end index equals the length, so no proxy password is set. With one,
+          // the rest after it, which may be empty, becomes the proxy password.
           if(endIndexOfProxyUser <= restShortend.Length - 1) {
             ProxyPassword = restShortend.Substring(endIndexOfProxyUser + 1).AsSecureString();
           }
